@@ -9,7 +9,7 @@ namespace UnlockTree
 {
     /// <summary>
     /// Snapshot of the player's progress against one tree. Done holds every reachable node, Implied
-    /// holds those set by inference, and St holds Done, Ready or Locked.
+    /// holds those set by inference, and St holds Done, Available or Locked.
     /// </summary>
     public class Progress
     {
@@ -120,10 +120,10 @@ namespace UnlockTree
             foreach (var n in reach)
             {
                 var on = p.Done[n.Id];
-                // A node is Ready if every requirement of some option is done. An option with no
-                // requirements makes it Ready at once.
+                // A node is Available if every requirement of some option is done. An option with no
+                // requirements makes it Available at once.
                 p.St[n.Id] = on ? State.Done
-                    : n.Options.Any(o => o.Req.All(r => p.Done.TryGetValue(r, out bool d0) && d0)) ? State.Ready : State.Locked;
+                    : n.Options.Any(o => o.Req.All(r => p.Done.TryGetValue(r, out bool d0) && d0)) ? State.Available : State.Locked;
                 p.Total++; if (on) p.DoneCount++;
             }
             return p;
@@ -135,4 +135,6 @@ namespace UnlockTree
         /// </summary>
         public State Of(string id) => St.TryGetValue(id ?? "", out var s) ? s : State.Locked;
     }
+
+    public enum State { Locked, Available, Done }
 }

@@ -9,7 +9,7 @@ namespace UnlockTree;
 /// </summary>
 public static class Themes
 {
-    public static readonly (string Id, string En, string Fr)[] All =
+    public static readonly (string id, string en, string fr)[] All =
     {
         ("explore", "Exploration", "Exploration"), ("craft", "Crafting", "Artisanat"),
         ("build", "Building", "Construction"), ("combat", "Combat", "Combat"),
@@ -32,7 +32,7 @@ public static class Themes
         switch (n.Kind)
         {
             // Biomes are in every theme, so each theme's view has biome roots.
-            case "biome": foreach (var a in All) s.Add(a.Id); break;
+            case "biome": foreach (var a in All) s.Add(a.id); break;
             case "gate":  s.Add("explore"); s.Add("combat"); break;
             case "boss": case "mob": s.Add("combat"); if (n.Kind == "boss") s.Add("explore"); break;
             case "piece": case "level": case "station":
@@ -115,3 +115,5 @@ public class View
         return v;
     }
 }
+
+public enum Look { Locked, Done }

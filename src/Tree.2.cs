@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 namespace UnlockTree
 {
     /// <summary>A decision point in the game. An item OR a building OR a means, an achievement OR a boss.</summary>
-    public class Node
+    public partial class Node
     {
         public string Id;             /* item:Club · build:fire_pit · give:upgrade · do:kill:Eikthyr */
         public string Kind;

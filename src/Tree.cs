@@ -3,32 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace UnlockTree
 {
-    public class Option
+    public partial class Node
     {
-        public List<string> Req = new List<string>();
-        public List<JObject> How = new List<JObject>();
-    }
-
-    public class Node
-    {
-        public string Id, Kind, Token;
-        public string En, Fr, Prefab, Station, Tool;
-        public int Level, Tier;
-        public List<string> Exts;
-        public int ItemType = -1;
-        public List<Option> Options = new List<Option>();
-        /// <summary>
-        /// Depth stays int.MaxValue until the node is reached; Reachable depends on it.
-        /// </summary>
-        public int Era, Depth = int.MaxValue;
-
         /// Two drops that need the same items are one way, not two.
         public void Add(IEnumerable<string> req, JObject how)
         {
@@ -40,9 +22,5 @@ namespace UnlockTree
             // without notice.
             if (how != null && o.How.Count < 12 && !o.How.Any(h => JToken.DeepEquals(h, how))) o.How.Add(how);
         }
-
-        public Option Best;
-        public string Parent;
-        public bool Reachable => Depth != int.MaxValue;
     }
 }
