@@ -66,20 +66,24 @@ public class Host
         else foreach (var kv in _initial) kv.Key.SetValue(null, kv.Value);
     }
 
-    /// <summary>One frame: Update, then LateUpdate, on every active behaviour; keys pressed for
-    /// this frame are released after it.</summary>
-    public void Frame()
+    /// <summary>One frame: the player's input (clicks, typing) as the event system takes it,
+    /// then Update and LateUpdate on every active behaviour; keys held for this frame are released
+    /// after it.</summary>
+    public void Frame(Action input = null)
     {
         Time.frameCount++;
+        input?.Invoke();
         foreach (var m in new[] { "Update", "LateUpdate" })
             foreach (var b in UnityEngine.Object.Live.OfType<MonoBehaviour>().ToList())
                 if (b && b.gameObject.activeInHierarchy) b.Message(m);
         Input.Down.Clear();
     }
 
-    public void Press(KeyCode key) { Input.Down.Add(key); Frame(); }
+    /// <summary>The key is down in the next frame.</summary>
+    public void Hold(KeyCode key) => Input.Down.Add(key);
+    public void Press(KeyCode key) { Hold(key); Frame(); }
 
-    public void ShowInventory() { InventoryGui.instance.Show(); Frame(); }
+    public void ShowInventory() => Frame(() => InventoryGui.instance.Show());
 
     public void Unload() { UnityEngine.Object.Destroy(Plugins); Frame(); }
 
@@ -98,9 +102,7 @@ public class Host
              ?? all.FirstOrDefault(x => Label(x) == what || x.GetComponent<UITooltip>()?.m_text == what)
              ?? all.FirstOrDefault(x => Label(x).StartsWith(what));
         if (!b) return false;
-        EventSystem.current.SetSelectedGameObject(b.gameObject);
-        b.onClick.Invoke();
-        Frame();
+        Frame(() => { EventSystem.current.SetSelectedGameObject(b.gameObject); b.onClick.Invoke(); });
         return true;
     }
 
@@ -113,8 +115,7 @@ public class Host
                 var l = t.textInfo.linkInfo[i];
                 if (l.Id != what && t.Plain.Substring(l.First, l.Length) != what) continue;
                 var e = new PointerEventData(EventSystem.current) { position = t.LinkPoint(i) };
-                t.GetComponent<IPointerClickHandler>()?.OnPointerClick(e);
-                Frame();
+                Frame(() => t.GetComponent<IPointerClickHandler>()?.OnPointerClick(e));
                 return true;
             }
         return false;
@@ -125,9 +126,7 @@ public class Host
     {
         var f = Visible<InputField>().FirstOrDefault(x => x.isFocused) ?? Visible<InputField>().FirstOrDefault();
         if (!f) return false;
-        EventSystem.current.SetSelectedGameObject(f.gameObject);
-        foreach (var c in text) f.text += c;
-        Frame();
+        Frame(() => { EventSystem.current.SetSelectedGameObject(f.gameObject); foreach (var c in text) f.text += c; });
         return true;
     }
 
@@ -137,11 +136,13 @@ public class Host
         var w = Visible<RectTransform>().FirstOrDefault(r => r.name == id && r.GetComponent<IBeginDragHandler>() != null);
         if (!w) return false;
         var e = new PointerEventData(EventSystem.current) { position = w.TransformPoint(w.rect.center) };
-        w.GetComponent<IBeginDragHandler>().OnBeginDrag(e);
-        e.position += new Vector2(dx, dy);
-        w.GetComponent<IDragHandler>().OnDrag(e);
-        w.GetComponent<IEndDragHandler>().OnEndDrag(e);
-        Frame();
+        Frame(() =>
+        {
+            w.GetComponent<IBeginDragHandler>().OnBeginDrag(e);
+            e.position += new Vector2(dx, dy);
+            w.GetComponent<IDragHandler>().OnDrag(e);
+            w.GetComponent<IEndDragHandler>().OnEndDrag(e);
+        });
         return true;
     }
 

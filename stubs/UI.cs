@@ -164,8 +164,9 @@ namespace UnityEngine.UI
             onEndEdit.Invoke(_text);
         }
 
-        // Return while focused ends the edit, as a single-line field does.
-        void LateUpdate()
+        // Return while focused ends the edit, as a single-line field does, in the event system's
+        // Update.
+        void Update()
         {
             if (isFocused && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) DeactivateInputField();
         }

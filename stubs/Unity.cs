@@ -26,7 +26,7 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => $"{name} ({GetType().Name})";
 
-        public static void Destroy(Object o) { if (o) o.Kill(); }
+        public static void Destroy(Object o) { if (o && !(o is Transform)) o.Kill(); }
         internal virtual void Kill() { _dead = true; Live.Remove(this); }
         public static void DontDestroyOnLoad(Object o) { }
         public static GameObject Instantiate(GameObject original, Transform parent) => original.Copy(parent);
@@ -85,7 +85,7 @@ namespace UnityEngine
         {
             transform.Detach();
             foreach (var ch in transform.Children.ToList()) ch.gameObject.Kill();
-            foreach (var c in Comps.ToList()) c.Kill();
+            foreach (var c in Enumerable.Reverse(Comps.ToList())) c.Kill();
             base.Kill();
         }
 
