@@ -180,19 +180,21 @@ public class JobTests
     [Fact]
     public void Five_tabs_with_counts_show_their_theme_with_edges_and_the_frontier_selected()
     {
-        var h = Play.Open();
+        // With the Ocean known, the first root is done; the page opens on a node to get next.
+        var w = Play.World();
+        ((Newtonsoft.Json.Linq.JArray)w["player"]["m_knownBiome"]).Add("Ocean");
+        var h = Play.Open(w);
         var s = h.Screen();
         foreach (var tab in new[] { "Exploration", "Crafting", "Building", "Combat", "Food & farming" })
             Assert.Matches($@"\[{tab} \d+/\d+\]", s);
         Assert.Contains("[Flint] Flint", s);
+        Assert.Matches(@"\n(.+)\n  Available\n", s);
         Assert.True(h.Click("Building"));
         s = h.Screen();
         Assert.Matches(@"\[Building \d+/\d+\] btn \(gold\)", s);
         Assert.Contains("[Workbench] piece_workbench", s);
         Assert.DoesNotContain("[Flint] Flint", s);
         Assert.True(Widget("edges").childCount > 0);
-        // The selected node is one the player can get now.
-        Assert.Matches(@"\n(.+)\n  Available\n", s);
     }
 
     [Fact]
