@@ -12,7 +12,7 @@ namespace UnlockTree
         public static Sprite For(Tree t, Node n)
         {
             if (n == null) return null;
-            var item = ObjectDB.instance?.GetItemPrefab(n.Prefab ?? n.Id);
+            var item = ObjectDB.instance?.GetItemPrefab(n.Prefab);
             var icons = item ? item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_icons : null;
             if (icons != null && icons.Length > 0) return icons[0];
             var piece = ZNetScene.instance?.GetPrefab(n.Kind == "level" ? n.Station : n.Prefab)?.GetComponent<Piece>();

@@ -5,7 +5,6 @@
 // standing for that prefab (or its component), a sprite name for a placeholder sprite.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
@@ -15,15 +14,10 @@ using UnityEngine;
 
 public static class World
 {
-    static readonly List<UnityEngine.Object> made = new List<UnityEngine.Object>();
-
-    public static void Load(string path) => Load(JObject.Parse(File.ReadAllText(path)));
-
-    /// <summary>Replaces the loaded world (if any) with this one.</summary>
+    /// <summary>Builds the game's databases and player from this world (the host clears the last
+    /// world's objects first).</summary>
     public static void Load(JObject w)
     {
-        foreach (var o in made) UnityEngine.Object.Destroy(o);
-        made.Clear();
         var refs = new Refs();
         var js = JsonSerializer.Create(new JsonSerializerSettings { ContractResolver = new AllFields(), Converters = { refs } });
 
@@ -34,7 +28,7 @@ public static class World
         var prefabs = (JObject)w["prefabs"] ?? new JObject();
         foreach (var p in prefabs.Properties())
         {
-            var g = Keep(new GameObject(p.Name));
+            var g = new GameObject(p.Name);
             foreach (var c in ((JObject)p.Value).Properties())
                 g.AddComponent(typeof(World).Assembly.GetType(c.Name) ?? throw new Exception($"{p.Name}: no component type {c.Name}"));
             refs.Prefabs[p.Name] = g;
@@ -49,13 +43,12 @@ public static class World
         Fill(js, ObjectDB.instance.m_recipes, w["recipes"]);
         ZoneSystem.instance = Fill(js, new ZoneSystem(), w["zone"]);
         w["spawnLists"]?.ToObject<List<SpawnSystemList>>(js);
-        foreach (var f in w["fonts"] ?? new JArray()) Keep(new TMPro.TMP_FontAsset { name = (string)f });
+        foreach (var f in w["fonts"] ?? new JArray()) new TMPro.TMP_FontAsset { name = (string)f };
         Game.instance = new Game(Fill(js, new PlayerProfile(), w["profile"]));
-        var pl = Keep(new GameObject("Player"));
+        var pl = new GameObject("Player");
         Player.m_localPlayer = Fill(js, pl.AddComponent<Player>(), w["player"]);
     }
 
-    static T Keep<T>(T o) where T : UnityEngine.Object { made.Add(o); return o; }
     static T Fill<T>(JsonSerializer js, T o, JToken j) { if (j != null) js.Populate(j.CreateReader(), o); return o; }
 
     /// <summary>Public fields and the object's own private ones (the player's known lists).</summary>
@@ -86,7 +79,7 @@ public static class World
             if (r.TokenType == JsonToken.Null) return null;
             if (r.TokenType == JsonToken.StartObject)
             {
-                var o = Keep((UnityEngine.Object)Activator.CreateInstance(t));
+                var o = (UnityEngine.Object)Activator.CreateInstance(t);
                 s.Populate(r, o);
                 return o;
             }
@@ -94,7 +87,7 @@ public static class World
             if (t == typeof(Sprite))
             {
                 if (!sprites.TryGetValue(n, out var sp))
-                    sprites[n] = sp = Keep(Sprite.Create(Keep(new Texture2D(4, 4) { name = n }), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f)));
+                    sprites[n] = sp = Sprite.Create(new Texture2D(4, 4) { name = n }, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
                 return sp;
             }
             // a name with no prefab (say one a test removed) is a missing reference: null
