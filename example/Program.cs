@@ -32,7 +32,8 @@ while ((line = System.Console.ReadLine()) != null)
         case "enter": host.Press(KeyCode.Return); break;
         case "drag":
             var d = arg.Split(' ');
-            ok = d.Length == 3 && host.Drag(d[0], float.Parse(d[1], CultureInfo.InvariantCulture), float.Parse(d[2], CultureInfo.InvariantCulture));
+            ok = d.Length == 3 && float.TryParse(d[1], CultureInfo.InvariantCulture, out var dx)
+                && float.TryParse(d[2], CultureInfo.InvariantCulture, out var dy) && host.Drag(d[0], dx, dy);
             break;
         case "show": Report(true); continue;
         case "quit": host.Unload(); Report(false); return;
