@@ -39,6 +39,8 @@ namespace UnlockTree
 
         public static void Destroy()
         {
+            // Releases the BlockInput(true) of a window destroyed while open.
+            if (IsOpen) GUIManager.BlockInput(false);
             if (_root) UnityEngine.Object.Destroy(_root);
             // Cleared so the next Open builds a fresh window.
             _root = null;

@@ -54,7 +54,7 @@ public static class Themes
                     if (makes) s.Add("craft");
                 }
                 // Food is added on top of whatever theme the item type gave.
-                if (how.Contains("grow") || n.Options.Any(o => o.Req.Any(r => FoodStations.Contains(r)))) s.Add("food");
+                if (how.Contains("grow") || n.Options.Any(o => o.Req.Any(r => FoodStations.Contains(t.Get(r)?.Station ?? r)))) s.Add("food");
                 break;
             // Unknown kinds fall back to explore, so no node is left without a theme.
             default: s.Add("explore"); break;

@@ -16,7 +16,7 @@ namespace UnlockTree
         {
             var key = req.ToList();
             // Matches on the same requirements in any order.
-            var o = Options.FirstOrDefault(x => x.Req.Count == key.Count && !x.Req.Except(key).Any());
+            var o = Options.FirstOrDefault(x => x.Req.Count == key.Count && !x.Req.Except(key).Any() && !key.Except(x.Req).Any());
             if (o == null) Options.Add(o = new Option { Req = key });
             // Ways are deduplicated by deep equality and capped at 12; any beyond that are dropped
             // without notice.

@@ -53,6 +53,10 @@ public class JobTests
         h.Press(KeyCode.F7);
         Assert.False(SagaWindow.IsOpen);
         Assert.Equal(0, GUIManager.InputBlocks);
+        // Destroyed while open, the window gives the game its input back.
+        h.Press(KeyCode.F7);
+        SagaWindow.Destroy();
+        Assert.Equal(0, GUIManager.InputBlocks);
 
         h.Press(KeyCode.F7);
         h.Press(KeyCode.Escape);

@@ -172,9 +172,11 @@ public class RuleTests
     [InlineData("Bronze", "item", 1, "convert", "", "craft")]
     [InlineData("Resin", "item", 1, "drop", "", "explore")]
     [InlineData("Stew", "item", 1, "craft", "piece_cauldron", "craft food")]
+    [InlineData("Mead", "item", 1, "craft", "piece_cauldron@2", "craft food")]
     public void Themes_follow_kind_item_type_and_ways(string id, string kind, int type, string hows, string req, string expect)
     {
         var t = new Tree();
+        t.Make("piece_cauldron@2", "level", null).Station = "piece_cauldron";
         var n = N(t, id, kind);
         n.ItemType = type;
         foreach (var h in hows.Split(',')) n.Add(req.Split(' ', StringSplitOptions.RemoveEmptyEntries), new JObject { ["t"] = h });
