@@ -95,18 +95,18 @@ namespace UnlockTree
             // biomes each vegetation prefab is placed in
             var vegBiomes = new Dictionary<string, HashSet<string>>();
             foreach (var veg in zs.m_vegetation)
-                if (veg.m_enable && veg.m_prefab) biomes(vegBiomes, veg.m_prefab.name, Bits((int)veg.m_biome));
+                if (veg.m_enable && veg.m_prefab) addAll(vegBiomes, veg.m_prefab.name, Bits((int)veg.m_biome));
 
             // --- world structure: what a placed object leaves behind --------
             var links = new Dictionary<string, HashSet<string>>();
-            void biomes(Dictionary<string, HashSet<string>> map, string key,
-                IEnumerable<string> bs) {
+            void addAll(Dictionary<string, HashSet<string>> map, string key,
+                IEnumerable<string> values) {
                 if (!map.TryGetValue(key, out var set)) map[key] = set = new HashSet<string>();
-                set.UnionWith(bs);
+                set.UnionWith(values);
             }
             IEnumerable<(string Id, T Comp)> all<T>() where T : Component =>
                 prefabs.Values.Select(g => (g.name, g.GetComponent<T>())).Where(x => x.Item2 != null);
-            void link(string a, GameObject g) { if (g) biomes(links, a, new[] { g.name }); }
+            void link(string a, GameObject g) { if (g) addAll(links, a, new[] { g.name }); }
 
             foreach (var (id, d) in all<Destructible>()) link(id, d.m_spawnWhenDestroyed);
             foreach (var (id, tr) in all<TreeBase>()) { link(id, tr.m_logPrefab); link(id, tr.m_stubPrefab); }
@@ -115,7 +115,7 @@ namespace UnlockTree
             for (int i = 0; i < 6; i++)
                 foreach (var kv in links)
                     if (vegBiomes.TryGetValue(kv.Key, out var bs))
-                        foreach (var nested in kv.Value.ToList()) biomes(vegBiomes, nested, bs.ToList());
+                        foreach (var nested in kv.Value.ToList()) addAll(vegBiomes, nested, bs.ToList());
 
             // --- mobs: which kill sets which global key ---------------------
             var chars = all<Character>().ToDictionary(x => x.Id, x => x.Comp);
@@ -154,7 +154,7 @@ namespace UnlockTree
             }
 
             // --- mobs in the world: placed spawners and spawn areas ---------
-            List<string> pre_of(string key) =>
+            List<string> settersOf(string key) =>
                 !string.IsNullOrEmpty(key) && setter.TryGetValue(key, out var who) ? new List<string> { who } : new List<string>();
             var placedOpts = new Dictionary<string, List<(List<string> biomes, JObject how)>>();
             void placedOf(string mobPrefab, string spawnerPrefab, string gkey) {
@@ -162,9 +162,9 @@ namespace UnlockTree
                 if (!vegBiomes.TryGetValue(spawnerPrefab, out var bs)) return;
                 foreach (var b in bs) {
                     var pre = new List<string> { "biome:" + b };
-                    pre.AddRange(pre_of(gkey));
+                    pre.AddRange(settersOf(gkey));
                     if (!placedOpts.TryGetValue(mobPrefab, out var lst)) placedOpts[mobPrefab] = lst = new List<(List<string>, JObject)>();
-                    lst.Add((pre, H("spawn", ("src", Label(spawnerPrefab, null)), ("after", pre_of(gkey)))));
+                    lst.Add((pre, H("spawn", ("src", Label(spawnerPrefab, null)), ("after", settersOf(gkey)))));
                 }
             }
             foreach (var (id, c) in all<CreatureSpawner>())
@@ -191,9 +191,9 @@ namespace UnlockTree
                 n.Level = -1;      // marks the spawn options as built
                 if (spawnOpts.TryGetValue(p, out var sp))
                     foreach (var s in sp) {
-                        var pre = new List<string> { s.biome }; pre.AddRange(pre_of(s.gk));
+                        var pre = new List<string> { s.biome }; pre.AddRange(settersOf(s.gk));
                         // Requirements are sorted, so the same set always gives the same order.
-                        n.Add(pre.OrderBy(x => x), H("roam", ("after", pre_of(s.gk))));
+                        n.Add(pre.OrderBy(x => x), H("roam", ("after", settersOf(s.gk))));
                     }
                 // placed spawners count for every mob but bosses
                 if (!c.m_boss && placedOpts.TryGetValue(p, out var pl))
@@ -297,25 +297,25 @@ namespace UnlockTree
                 // drops, because a biome is needed as a requirement.
                 if (!vegBiomes.TryGetValue(go.name, out var bs)) continue;
 
-                string tool0; JObject how;
+                string toolId; JObject how;
                 // Trees and logs always need a chop tool, as does anything only chop damage
                 // affects. Anything only pickaxe damage affects needs a pickaxe, as does any
                 // object with a tool tier above 0. Everything else can be broken with no tool
                 // requirement.
                 if (damaged || (resist != null && Only(resist.Value, "chop"))) {
-                    tool0 = tool("chop", tier);
+                    toolId = tool("chop", tier);
                     how = H("chop", ("src", Label(go.name, resource)));
                 } else if ((resist != null && Only(resist.Value, "pickaxe")) || tier > 0) {
-                    tool0 = tool("pickaxe", tier);
+                    toolId = tool("pickaxe", tier);
                     how = H("mine", ("src", Label(go.name, resource)));
                 } else {
-                    tool0 = null;
+                    toolId = null;
                     how = H("break", ("src", Label(go.name, resource)));  // fists or tools
                 }
                 // "break" options require only the biome.
-                var pre0 = tool0 != null ? new List<string> { tool0 } : new List<string>();
+                var toolReq = toolId != null ? new List<string> { toolId } : new List<string>();
                 foreach (var id in its) foreach (var b in bs)
-                    t.Nodes[id].Add(pre0.Concat(new[] { "biome:" + b }), how);
+                    t.Nodes[id].Add(toolReq.Concat(new[] { "biome:" + b }), how);
             }
 
             // --- pickables ---------------------------------------------------
@@ -346,7 +346,7 @@ namespace UnlockTree
                     ls.Add(ext);
                 }
 
-            Node station_node(string p) {
+            Node pieceNode(string p) {
                 // Only pieces listed in some tool's piece table and carrying a Piece get a node.
                 if (p == null || !prefabs.TryGetValue(p, out var g) || !toolFor.ContainsKey(p)) return null;
                 var pc = g.GetComponent<Piece>();
@@ -381,7 +381,7 @@ namespace UnlockTree
             string station(string p, int lvl) {
                 // Level 1 is the station piece. The result is null when that piece is not
                 // buildable.
-                if (lvl <= 1) return station_node(p) != null ? p : null;
+                if (lvl <= 1) return pieceNode(p) != null ? p : null;
                 var id = $"{p}@{lvl}";
                 if (!t.Nodes.ContainsKey(id)) {
                     var name = prefabs.TryGetValue(p, out var g) && g.GetComponent<Piece>() is Piece pc ? pc.m_name : null;
@@ -389,56 +389,56 @@ namespace UnlockTree
                     n.Station = p;
                     n.Level = lvl;
                     // Only buildable extensions are listed. A level node gets no options here.
-                    n.Exts = (extOf.TryGetValue(p, out var ex) ? ex : new List<string>()).Where(e => station_node(e) != null).ToList();
+                    n.Exts = (extOf.TryGetValue(p, out var ex) ? ex : new List<string>()).Where(e => pieceNode(e) != null).ToList();
                 }
                 return id;
             }
-            void link_conv(string st, GameObject from, GameObject to) {
+            void linkConversion(string st, GameObject from, GameObject to) {
                 // A conversion needs both the input item and a buildable host. Its option requires
                 // both.
                 if (!from || !to || node(from.name) == null) return;
                 var p = node(to.name);
-                if (p != null && station_node(st) != null)
+                if (p != null && pieceNode(st) != null)
                     p.Add(new[] { from.name, st }, H("convert", ("st", st), ("src", from.name)));
             }
 
             // conversions: smelters, fermenters, cooking stations
             foreach (var (host, smelter) in all<Smelter>())
                 foreach (var c in smelter.m_conversion)
-                    link_conv(host, c.m_from && c.m_from.gameObject ? c.m_from.gameObject : null,
+                    linkConversion(host, c.m_from && c.m_from.gameObject ? c.m_from.gameObject : null,
                               c.m_to && c.m_to.gameObject ? c.m_to.gameObject : null);
             foreach (var (host, fer) in all<Fermenter>())
                 foreach (var c in fer.m_conversion)
-                    link_conv(host, c.m_from && c.m_from.gameObject ? c.m_from.gameObject : null,
+                    linkConversion(host, c.m_from && c.m_from.gameObject ? c.m_from.gameObject : null,
                               c.m_to && c.m_to.gameObject ? c.m_to.gameObject : null);
             foreach (var (host, cst) in all<CookingStation>())
                 foreach (var c in cst.m_conversion)
-                    link_conv(host, c.m_from && c.m_from.gameObject ? c.m_from.gameObject : null,
+                    linkConversion(host, c.m_from && c.m_from.gameObject ? c.m_from.gameObject : null,
                               c.m_to && c.m_to.gameObject ? c.m_to.gameObject : null);
             // produce of placed pieces
             foreach (var (host, sc) in all<SapCollector>()) {
                 if (!sc.m_spawnItem) continue;
                 var p = node(sc.m_spawnItem.name);
-                if (p != null && station_node(host) != null)
+                if (p != null && pieceNode(host) != null)
                     p.Add(new[] { host }, H("produce", ("st", host)));
             }
             foreach (var (host, bh) in all<Beehive>()) {
                 if (!bh.m_honeyItem) continue;
                 var p = node(bh.m_honeyItem.name);
-                if (p != null && station_node(host) != null)
+                if (p != null && pieceNode(host) != null)
                     p.Add(new[] { host }, H("produce", ("st", host)));
             }
             foreach (var (seed, pl) in all<Plant>()) {
-                if (station_node(seed) == null) continue;
+                if (pieceNode(seed) == null) continue;
                 foreach (var g in pl.m_grownPrefabs ?? new GameObject[0]) {
-                    var p = node(pick_item(g));
+                    var p = node(PickedItem(g));
                     if (p != null) p.Add(new[] { seed }, H("grow", ("st", seed)));
                 }
             }
             foreach (var (spot, ws) in all<WispSpawner>()) {
-                string lure = pick_item(ws.m_wispPrefab);
+                string lure = PickedItem(ws.m_wispPrefab);
                 var p = node(lure);
-                if (p != null && station_node(spot) != null) p.Add(new[] { spot }, H("lure", ("st", spot)));
+                if (p != null && pieceNode(spot) != null) p.Add(new[] { spot }, H("lure", ("st", spot)));
             }
             // fish: the first known bait, plus the rod when it is an item
             foreach (var kv in items) {
@@ -460,7 +460,7 @@ namespace UnlockTree
                     // Stock is listed only when Coins has an item node. The key's setter is a
                     // further requirement.
                     if (p != null && node("Coins") != null) {
-                        var after = pre_of(ti.m_requiredGlobalKey);
+                        var after = settersOf(ti.m_requiredGlobalKey);
                         p.Add(new[] { "Coins" }.Concat(after), H("buy", ("src", Label(ts, tr.m_name)),
                             ("price", ti.m_price), ("after", after)));
                     }
@@ -480,20 +480,20 @@ namespace UnlockTree
                 if (r.m_requireOnlyOneIngredient) {
                     // For example, a recipe taking A or B gives two options: [A, station] and [B,
                     // station].
-                    foreach (var rq in needs) p.Add(new[] { rq.m_resItem.name }.Concat(st != null ? new[] { st } : new string[0]), jvl(new[] { rq }, r));
+                    foreach (var rq in needs) p.Add(new[] { rq.m_resItem.name }.Concat(st != null ? new[] { st } : new string[0]), CraftStep(new[] { rq }, r));
                     continue;
                 }
                 var c = needs.Select(x => x.m_resItem.name).ToList(); if (st != null) c.Add(st);
-                p.Add(c, jvl(needs, r));
+                p.Add(c, CraftStep(needs, r));
             }
             {
                 int n = 0;
                 foreach (var p in shipped.Nodes.Values)
-                    foreach (var o0 in p.Options)
+                    foreach (var opt in p.Options)
                         // options bound to a location, and summon, offering,
                         // story and start steps, come from the shipped tree
-                        if (o0.How.Any(h => h["loc"] != null)
-                            || o0.How.Any(h => new[]{"summon","offer","story","start"}
+                        if (opt.How.Any(h => h["loc"] != null)
+                            || opt.How.Any(h => new[]{"summon","offer","story","start"}
                                 .Contains((string)h["t"]))) {
                         var owner = t.Get(p.Id);
                         if (owner == null) {
@@ -505,25 +505,25 @@ namespace UnlockTree
                             // the rest.
                             owner.En = p.En; owner.Fr = p.Fr;
                         }
-                        foreach (var rq in o0.Req)
+                        foreach (var rq in opt.Req)
                             if (!t.Nodes.ContainsKey(rq)) {
                                 var rn = shipped.Get(rq);
                                 if (rn?.Kind == "item") node(rq);
                                 else if (rn?.Kind == "mob" || rn?.Kind == "boss") mob(rn.Prefab ?? rq.Substring(4));
                             }
                         // kept only when every requirement exists in the live tree
-                        if (o0.Req.All(r => t.Nodes.ContainsKey(r))) {
+                        if (opt.Req.All(r => t.Nodes.ContainsKey(r))) {
                             // An option with no how-steps is still added once, with a null step. n
                             // counts options, not steps.
-                            foreach (var h in o0.How.DefaultIfEmpty())
-                                owner.Add(o0.Req, h);
+                            foreach (var h in opt.How.DefaultIfEmpty())
+                                owner.Add(opt.Req, h);
                             n++;
                         }
                     }
                 foreach (var p in t.Nodes.Values) {
-                    var s0 = shipped.Get(p.Id);
+                    var shippedNode = shipped.Get(p.Id);
                     // Names from the shipped tree fill only names left null.
-                    if (s0 != null) { p.En = p.En ?? s0.En; p.Fr = p.Fr ?? s0.Fr; }
+                    if (shippedNode != null) { p.En = p.En ?? shippedNode.En; p.Fr = p.Fr ?? shippedNode.Fr; }
                 }
                 Plugin.Log.LogInfo($"live tree: {t.Nodes.Count} nodes, {n} location options from the shipped tree");
             }
@@ -541,12 +541,12 @@ namespace UnlockTree
             m == HitData.DamageModifier.Immune || m == HitData.DamageModifier.Ignore;
         static List<string> Drops(DropTable dt) =>
             dt?.m_drops?.Where(d => d.m_item).Select(d => d.m_item.name).ToList() ?? new List<string>();
-        static string pick_item(GameObject g) {
+        static string PickedItem(GameObject g) {
             var pk = g ? g.GetComponent<Pickable>() : null;
             // Null when the prefab is missing or has no Pickable item.
             return pk?.m_itemPrefab ? pk.m_itemPrefab.name : null;
         }
-        static JObject jvl(IEnumerable<Piece.Requirement> rs, Recipe r) =>
+        static JObject CraftStep(IEnumerable<Piece.Requirement> rs, Recipe r) =>
             H("craft", ("st", r.m_craftingStation ? r.m_craftingStation.name : null),
                 ("level", r.m_minStationLevel), ("amount", r.m_amount),
                 ("res", new JArray(rs.Select(x => new JArray(x.m_resItem.name, x.m_amount))))
