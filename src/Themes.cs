@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace UnlockTree;
 
@@ -15,9 +16,9 @@ public static class Themes
         ("build", "Building", "Construction"), ("combat", "Combat", "Combat"),
         ("food", "Food & farming", "Cuisine & culture"),
     };
-    static readonly HashSet<int> Weapons = new() { 3, 4, 14, 20, 22, 5 };
-    static readonly HashSet<int> Armour = new() { 6, 7, 11, 17, 18 };
-    static readonly HashSet<int> Ammo = new() { 9, 23 };
+    static readonly HashSet<int> Weapons = new() { (int)ItemType.OneHandedWeapon, (int)ItemType.Bow, (int)ItemType.TwoHandedWeapon, (int)ItemType.Attach_Atgeir, (int)ItemType.TwoHandedWeaponLeft, (int)ItemType.Shield };
+    static readonly HashSet<int> Armour = new() { (int)ItemType.Helmet, (int)ItemType.Chest, (int)ItemType.Legs, (int)ItemType.Shoulder, (int)ItemType.Utility };
+    static readonly HashSet<int> Ammo = new() { (int)ItemType.Ammo, (int)ItemType.AmmoNonEquipable };
     static readonly HashSet<string> Gather = new() { "pick", "mine", "chop", "break", "loot", "fish", "drop", "spawn", "roam", "buy" };
     static readonly HashSet<string> FoodStations = new() { "piece_cauldron", "piece_cookingstation", "piece_cookingstation_iron", "piece_oven", "fermenter", "piece_preptable", "piece_MeadCauldron" };
 

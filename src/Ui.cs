@@ -462,7 +462,7 @@ namespace UnlockTree
         // === The tree itself =================================================
 
         // Centre of a node's cell in content coordinates.
-        static Vector2 At((float C, float R) p) => new Vector2(p.C * 112f + 56f + 10f, -(p.R * 104f + IconY + 8f));
+        static Vector2 At((float C, float R) p) => new Vector2(p.C * Layout.CW + 56f + 10f, -(p.R * Layout.CH + IconY + 8f));
 
         static void Draw(bool scrollToFrontier = false)
         {
@@ -475,7 +475,7 @@ namespace UnlockTree
             // Room for one more cell than the highest column and row index, plus margins. With
             // maxC 4 and maxR 2, the content is 580 × 336. An empty page still gets one cell, 132
             // × 128.
-            _content.sizeDelta = new Vector2((maxC + 1) * 112f + 20, (maxR + 1) * 104f + 24);
+            _content.sizeDelta = new Vector2((maxC + 1) * Layout.CW + 20, (maxR + 1) * Layout.CH + 24);
 
             // Edges first, so icons sit on top of them.
             var edges = Rect("edges", _content);
@@ -498,7 +498,7 @@ namespace UnlockTree
                 var back = Rect("block:" + b.From, edges);
                 back.pivot = new Vector2(0, 1); back.anchorMin = back.anchorMax = new Vector2(0, 1);
                 back.anchoredPosition = pp;
-                back.sizeDelta = new Vector2(b.Cols * 112f - 8, b.Rows * 104f - 8);
+                back.sizeDelta = new Vector2(b.Cols * Layout.CW - 8, b.Rows * Layout.CH - 8);
                 var done = b.Ids.All(_prog.IsDone);
                 Img(back, done ? new Color(0.85f, 0.65f, 0.3f, 0.55f) : new Color(0.6f, 0.6f, 0.6f, 0.35f)).raycastTarget = false;
                 // Black backing, matching the single icon boxes.
@@ -700,8 +700,8 @@ namespace UnlockTree
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(_content, e.position, e.pressEventCamera, out var p);
                 var d = p - _grab;
                 // Snap to half-cells.
-                float dx = Mathf.Round(d.x / 112f * 2) / 2;
-                float dz = Mathf.Round(-d.y / 104f * 2) / 2;
+                float dx = Mathf.Round(d.x / Layout.CW * 2) / 2;
+                float dz = Mathf.Round(-d.y / Layout.CH * 2) / 2;
                 if (dx != 0 || dz != 0) Layout.Move(_theme, _key, dx, dz);
                 // Always redraws. A drop that snapped to zero puts the dragged icons back, and a
                 // saved move is rebuilt from the layout.
