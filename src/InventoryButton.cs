@@ -65,7 +65,7 @@ internal static class InventoryButton
     private static Sprite Icon()
     {
         if (_icon) return _icon;
-        using var s = typeof(InventoryButton).Assembly.GetManifestResourceStream("button_icon.png")!;
+        using var s = typeof(InventoryButton).Assembly.GetManifestResourceStream("button_icon.png");
         // A missing resource gives null, and the copied icon then stays.
         if (s == null) return null;
         var data = new byte[s.Length];

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -68,7 +69,7 @@ namespace UnlockTree
             var biome = o.Req.FirstOrDefault(r => r.StartsWith("biome:"));
             // Level and amount default to 1 and are only mentioned when above 1.
             int level = (int?)h["level"] ?? 1, amount = (int?)h["amount"] ?? 1;
-            string where, what;
+            string where;
             switch ((string)h["t"])
             {
                 case "craft": where = h["st"] != null && h["st"].Type != JTokenType.Null ? L("Craft at ", "Fabriquer à : ") + N("st") + (level > 1 ? L($" (level {level})", $" (niveau {level})") : "") : L("Craft by hand", "Fabriquer à la main"); if (amount > 1) where += L($", makes {amount}", $", donne {amount}"); break;
@@ -105,9 +106,9 @@ namespace UnlockTree
             return where;
         }
 
-        public static System.Collections.Generic.Dictionary<string, int> Amounts(Option o)
+        public static Dictionary<string, int> Amounts(Option o)
         {
-            var r = new System.Collections.Generic.Dictionary<string, int>();
+            var r = new Dictionary<string, int>();
             foreach (var h in o.How)
             {
                 // Across How entries, the first "res" row for an item wins.

@@ -143,8 +143,7 @@ namespace UnlockTree
             hl.spacing = 6; hl.childForceExpandWidth = false; hl.childControlWidth = true; hl.childControlHeight = true;
             foreach (var (id, en, fr) in Themes.All)
             {
-                var key = id;
-                _tabs[id] = Btn(bar, Text.L(en, fr), 150, () => { _theme = key; Refresh(); });
+                _tabs[id] = Btn(bar, Text.L(en, fr), 150, () => { _theme = id; Refresh(); });
             }
             // A flexible spacer that pushes the arrange and reset buttons to the right end of the
             // bar.
