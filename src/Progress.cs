@@ -22,7 +22,7 @@ namespace UnlockTree
         /// Reads a private field by reflection. This throws if the field is missing or has another
         /// type.
         /// </summary>
-        static T F<T>(object o, string field) { return (T)AccessTools.Field(o.GetType(), field).GetValue(o); }
+        static T Field<T>(object o, string field) { return (T)AccessTools.Field(o.GetType(), field).GetValue(o); }
 
         internal static string ItemName(string prefab)
         {
@@ -38,11 +38,11 @@ namespace UnlockTree
             // With no local player, this returns an empty result where every node counts as
             // Locked.
             if (!pl) return p;
-            var mats = F<HashSet<string>>(pl, "m_knownMaterial");
-            var pieces = F<HashSet<string>>(pl, "m_knownRecipes");
-            var stations = F<Dictionary<string, int>>(pl, "m_knownStations");
-            var biomes = new HashSet<string>(F<HashSet<string>>(pl, "m_knownBiome"));
-            var trophies = F<HashSet<string>>(pl, "m_trophies");
+            var mats = Field<HashSet<string>>(pl, "m_knownMaterial");
+            var pieces = Field<HashSet<string>>(pl, "m_knownRecipes");
+            var stations = Field<Dictionary<string, int>>(pl, "m_knownStations");
+            var biomes = new HashSet<string>(Field<HashSet<string>>(pl, "m_knownBiome"));
+            var trophies = Field<HashSet<string>>(pl, "m_trophies");
 
             var kills = new HashSet<string>();
             var pickups = new HashSet<string>();

@@ -25,10 +25,10 @@ public static class Themes
     public static HashSet<string> Of(Tree t, Node n)
     {
         var s = new HashSet<string>();
-        // Tags from every option are collected, but imp looks only at the first tag of the best
+        // Tags from every option are collected, but bestHow looks only at the first tag of the best
         // option.
         var how = n.Options.SelectMany(o => o.How).Select(h => (string)h["t"]).ToList();
-        string imp = n.Best?.How.Select(h => (string)h["t"]).FirstOrDefault();
+        string bestHow = n.Best?.How.Select(h => (string)h["t"]).FirstOrDefault();
         bool makes = how.Contains("craft") || how.Contains("convert");
         switch (n.Kind)
         {
@@ -51,7 +51,7 @@ public static class Themes
                 {
                     // This reads as (gathered) or (not made), so an item that is neither crafted
                     // nor converted always lands in explore.
-                    if (imp != null && Gather.Contains(imp) || !makes) s.Add("explore");
+                    if (bestHow != null && Gather.Contains(bestHow) || !makes) s.Add("explore");
                     if (makes) s.Add("craft");
                 }
                 // Food is added on top of whatever theme the item type gave.
@@ -79,19 +79,19 @@ public class View
         // Ids missing from themes count as outside the theme.
         bool In(string id) => themes.TryGetValue(id, out var s) && s.Contains(theme);
         // the nearest ancestor that is in the theme too, stopping if the parents loop
-        string Saga(Node x)
+        string Ancestor(Node x)
         {
-            var rev = new HashSet<string>();
+            var seen = new HashSet<string>();
             // Add returns false on a repeated id, which ends the walk when the parents form a
             // cycle.
-            for (var a = t.Get(x.Parent); a != null && rev.Add(a.Id); a = t.Get(a.Parent))
+            for (var a = t.Get(x.Parent); a != null && seen.Add(a.Id); a = t.Get(a.Parent))
                 if (In(a.Id)) return a.Id;
             return null;
         }
         int BiomeLast(string id) => t.Nodes[id].Kind == "biome" ? 1 : 0;
         var v = new View { Theme = theme };
         var nodes = t.Nodes.Values.Where(n => n.Reachable && In(n.Id)).ToList();
-        var under = nodes.ToDictionary(n => n.Id, Saga);
+        var under = nodes.ToDictionary(n => n.Id, Ancestor);
         v.Total = nodes.Count;
         v.Done = nodes.Count(n => p.IsDone(n.Id));
         // Every state other than Locked is drawn as Done.

@@ -194,18 +194,18 @@ namespace UnlockTree
         void LevelOptions(Node n)
         {
             if (n.Exts == null) return;
-            List<string> below = n.Exts.Where(e => Nodes.ContainsKey(e)).OrderBy(e => Nodes[e].Depth).ToList();
+            List<string> exts = n.Exts.Where(e => Nodes.ContainsKey(e)).OrderBy(e => Nodes[e].Depth).ToList();
             // For example, level 3 needs the station's "@2" id plus the second-earliest extension;
             // level 2 needs the bare station id.
             int need = n.Level - 1;
-            string wid = need <= 1 ? n.Station : n.Station + "@" + need;
+            string levelBelow = need <= 1 ? n.Station : n.Station + "@" + need;
             /* keep how this level was described, if it was */
             List<JObject> how = n.Options.FirstOrDefault()?.How;
             // If the station or enough known extensions are missing, the level ends with no
             // options and stays unreachable.
             n.Options.Clear();
-            if (below.Count >= need && Nodes.ContainsKey(wid))
-                n.Options.Add(new Option { Req = new List<string> { wid, below[need - 1] }, How = how ?? new List<JObject>
+            if (exts.Count >= need && Nodes.ContainsKey(levelBelow))
+                n.Options.Add(new Option { Req = new List<string> { levelBelow, exts[need - 1] }, How = how ?? new List<JObject>
                     { new JObject { ["t"] = "level", ["level"] = n.Level, ["exts"] = new JArray(n.Exts) } } });
         }
     }

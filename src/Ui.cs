@@ -482,13 +482,13 @@ namespace UnlockTree
 
             // Ids drawn inside a placed block. Their own parent edges are skipped below, since the
             // block gets a single branch into its band.
-            var ink = new HashSet<string>();
+            var inBlock = new HashSet<string>();
             foreach (var b in Layout.Blocks)
             {
                 // A block whose step is not placed on this page draws nothing. Its ids stay out of
-                // ink, so their ordinary edges are drawn instead.
+                // inBlock, so their ordinary edges are drawn instead.
                 if (!_pos.TryGetValue(b.From, out var p)) continue;
-                ink.UnionWith(b.Ids);
+                inBlock.UnionWith(b.Ids);
                 // Top-left corner of the block's band.
                 var pp = At((b.C, b.R)) + new Vector2(-52, 38);
 
@@ -505,18 +505,18 @@ namespace UnlockTree
                     new Color(0.05f, 0.04f, 0.03f, 0.6f)).raycastTarget = false;
 
                 // One branch out of the step, into the block's first cell.
-                var col = At((b.C, b.R)) - new Vector2(52, 0);
+                var entry = At((b.C, b.R)) - new Vector2(52, 0);
                 // The branch is gold once every id in the block is done, steel once the step
                 // itself is done, and grey otherwise.
                 var st = b.Ids.All(_prog.IsDone) ? State.Done : _prog.IsDone(b.From) ? State.Available : State.Locked;
                 // The bend sits 4px left of the band's edge, so the vertical run stays in the gap
                 // between columns and the branch enters the band from the left.
-                Edge(edges, At(p), col, st, col.x - 4f);
+                Edge(edges, At(p), entry, st, entry.x - 4f);
             }
 
             foreach (var kv in _view.Parent)
             {
-                if (ink.Contains(kv.Key)) continue;
+                if (inBlock.Contains(kv.Key)) continue;
                 if (!_pos.TryGetValue(kv.Key, out var p) || !_pos.TryGetValue(kv.Value, out var pp)) continue;
                 Edge(edges, At(pp), At(p), _prog.Of(kv.Key));
             }
